@@ -162,7 +162,7 @@ internal async Task<Account> Register(string key, string device, CancellationTok
 if (!Regex.IsMatch(key ?? "", "\\A[a-f0-9]{64}\\z") || !Regex.IsMatch(device ?? "", "\\A[a-f0-9]{32}\\z")) throw new UserFault("Не удалось подготовить защищённый аккаунт.");
 Account account = await Send<Account>("account", new { key = key, device = device }, null, cancel).ConfigureAwait(false);
 account.status = "expired";
-return account.Validate();
+return account.Validate(null);
 }
 
 internal async Task<Session> OpenSession(string token, CancellationToken cancel) {

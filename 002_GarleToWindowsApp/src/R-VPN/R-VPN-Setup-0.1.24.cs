@@ -38,7 +38,9 @@ internal static class Setup {
         }
         int pid;
         if (args.Length == 4 && args[0] == "--remove" && int.TryParse(args[2], out pid)) return RemoveAndNotify(args[1], pid, args[3] == "1");
-        var window = new SetupWindow(false, DefaultDirectory);
+        var self = Assembly.GetExecutingAssembly().Location;
+        var removing = string.Equals(Path.GetFileName(self), UninstallFile, StringComparison.OrdinalIgnoreCase);
+        var window = new SetupWindow(removing, removing ? Path.GetDirectoryName(self) : DefaultDirectory);
         return new Application().Run(window);
     }
     internal static Geometry ReadLogo() {

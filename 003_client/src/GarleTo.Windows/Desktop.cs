@@ -151,11 +151,7 @@ namespace GarleTo
                                     settings.automaticUpdateChecks);
             Button checkUpdate = Get<Button>("CheckUpdate");
             TextBlock updateFeedback = Get<TextBlock>("UpdateFeedback");
-            checkUpdate.Click += async delegate {
-                if (!await updater.CheckManual(updateFeedback)) {
-                    checkUpdate.IsEnabled = true;
-                }
-            };
+            checkUpdate.Click += new UpdateCheck { updater = updater, checkUpdate = checkUpdate, updateFeedback = updateFeedback }.OnCheck;
             var fontBase = new Uri("pack://application:,,,/");
             Window.FontFamily = new FontFamily(fontBase, "./fonts/#Manrope");
             Window.Resources["BodyFont"] = Window.FontFamily;
@@ -190,114 +186,10 @@ namespace GarleTo
             Get<Button>("ProfileButton").Click += delegate { ShowPage(DesktopPage.Profile); };
             Get<Button>("AdvancedButton").Click += delegate { ShowPage(DesktopPage.Advanced); };
             Get<Button>("RulesButton").Click += delegate { ShowPage(DesktopPage.Rules); };
-            Get<Button>("ConnectButton").Click += async delegate {
-                if (demo || Connection == LinkState.Protecting) {
-                    return;
-                }
-                if (Connection == LinkState.Working) {
-                    SetConnection(LinkState.Off, null);
-                    SetFeedback(DefaultFeedback(), "");
-                    return;
-                }
-                SetConnection(LinkState.Working, null);
-                ServerChoice[] candidates = (local.serverSubscription ?? new ServerChoice[0])
-                    .Where(delegate (ServerChoice candidate) {
-                        return candidate.relayDelayMs.HasValue || candidate.lastProbeError == null;
-                    })
-                    .OrderBy(delegate (ServerChoice candidate) {
-                        return candidate.relayDelayMs ?? (candidate.id == ServerCatalog.AutomaticId ? -2L : -1L);
-                    })
-                    .ThenBy(delegate (ServerChoice candidate) { return candidate.roundTripMs ?? candidate.delayMs ?? long.MaxValue; })
-                    .ToArray();
-                var nodeTimings = new List<string>();
-                string error = null;
-                foreach (ServerChoice candidate in candidates) {
-                    WinForms.NotifyIcon icon = trayIcon;
-                    if (candidate.id != ServerCatalog.AutomaticId) {
-                        SetFeedback("Пробую " + candidate.name + "…", "");
-                        if (icon != null) {
-                            icon.Text = "R PROXY · " + candidate.name;
-                        }
-                    }
-                    try {
-                        if (await TryStartProtection(candidate, UiTimeout.Connect, lifetime.Token)) {
-                            if (candidate.id != ServerCatalog.AutomaticId) {
-                                local.serverChoice = candidate.id;
-                            }
-                            store.Save(local);
-                            if (icon != null) {
-                                icon.Text = "R PROXY";
-                            }
-                            SetFeedback("Вы подключены ✓", "ok");
-                            SetPublicAddressStatus(TunnelProxy.PublicAddressRefreshMessage(null), "");
-                            return;
-                        }
-                        if (Connection != LinkState.Off) {
-                            nodeTimings.Add(candidate.name + " не поднял роутинг");
-                        }
-                    } catch (Exception fault) {
-                        UserFault typed = fault as UserFault;
-                        error = (typed != null && typed.risk == RiskState.Deferred)
-                            ? Messages.UserMessage(fault, "Подключение")
-                            : "Домашний компьютер сейчас недоступен — попробуйте повторить позже.";
-                        nodeTimings.Add(candidate.name + " — " + error);
-                        continue;
-                    }
-                    if (Connection == LinkState.Off) {
-                        break;
-                    }
-                    SetConnection(LinkState.Working, null);
-                }
-                if (Connection != LinkState.Off) {
-                    SetConnection(LinkState.Off, null);
-                    SetFeedback(error ?? "Домашний компьютер сейчас недоступен — попробуйте повторить позже.", "error");
-                    this.local.nodeFaults = (this.local.nodeFaults ?? new string[0])
-                        .Concat(nodeTimings)
-                        .Distinct(StringComparer.Ordinal)
-                        .ToArray();
-                    SaveLocal();
-                    ShowNodeFaultReport(this.local.nodeFaults, "Сводка отказов подключения");
-                }
-                WinForms.NotifyIcon trayIconActive = trayIcon;
-                if (trayIconActive != null) {
-                    trayIconActive.Text = "R PROXY";
-                }
-            };
+            Get<Button>("ConnectButton").Click += OnToggle;
             MountServerPicker();
-            Get<Button>("ApplyRouting").Click += async delegate {
-                if (!await ApplyRouteService()) {
-                    SetFeedback("Не удалось сменить сервис маршрутизации. Попробуй ещё раз.", "error");
-                }
-            };
-            Get<Button>("ActivateButton").Click += async delegate {
-                if (demo || account != null) {
-                    return;
-                }
-                Button button = Get<Button>("ActivateButton");
-                string loadingText = (string)button.Content;
-                button.Content = "ПРОВЕРЯЮ…";
-                button.IsEnabled = false;
-                SetFeedback("Проверяю код…", "");
-                try {
-                    string code = NormalizeActivationCode(Get<TextBox>("CodeInput").Text);
-                    account = await activation.ValidateAsync(code, settings.authToken, lifetime.Token);
-                    await ClaimReferral();
-                    local.account = account;
-                    local.origin = settings.activationSource;
-                    store.Save(local);
-                    PaintAccount();
-                    SetFeedback("Устройство подключено ✓", "ok");
-                    SetPublicAddressStatus(TunnelProxy.PublicAddressRefreshMessage(local.address), "");
-                    await RefreshSubscriptions(true);
-                } catch (UserFault fault) {
-                    SetFeedback(Messages.UserMessage(fault, "Проверка кода"), "error");
-                } catch (Exception fault) {
-                    SetFeedback(Messages.UserMessage(fault, "Проверка кода"), "error");
-                } finally {
-                    button.Content = loadingText;
-                    button.IsEnabled = true;
-                }
-            };
+            Get<Button>("ApplyRouting").Click += delegate { ApplyRoutes(); };
+            Get<Button>("ActivateButton").Click += OnActivate;
             Get<Button>("CopyUserId").Click += delegate {
                 if (account == null) {
                     return;
@@ -351,6 +243,7 @@ namespace GarleTo
                 Get<Button>("ActivateButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             };
             metricsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            metricsTimer.Tick += delegate { RefreshClock(); };
             metricsTimer.Start();
             MountTray();
             Window.Closed += delegate { Release(); };
@@ -453,7 +346,7 @@ namespace GarleTo
             Window.Resources[name] = Art.Brush(color);
         }
 
-        private void ShowPage(DesktopPage page) {
+        internal void ShowPage(DesktopPage page) {
             if (page != DesktopPage.Home) {
                 CloseServerPicker(false);
             }

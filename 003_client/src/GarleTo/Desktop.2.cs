@@ -78,7 +78,7 @@ sealed partial class Desktop
                     if (Uri.CheckHostName(name2) != UriHostNameType.Unknown && name2.Length <= 253 &&
                         Regex.IsMatch(requestPath, @"\A/[A-Za-z0-9_./~-]{0,511}\z"))
                         return new VlessProfile { Host = address.IdnHost, Uuid = uuid.ToString("D"), ServerName = name2, Port = address.Port,
-                            WebSocketPath = requestPath };
+                            WebSocketPath = requestPath, WebSocketHost = get("host") == "" ? null : get("host") };
                 }
                 else if (type == "tcp" || type == "raw" || type == "")
                     if (get("security") == "reality" && flow == "xtls-rprx-vision" && Uri.CheckHostName(name2) == UriHostNameType.Dns &&

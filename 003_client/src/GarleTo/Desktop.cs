@@ -134,7 +134,7 @@ namespace GarleTo
 
         private async Task Activate()
         {
-            if (activating || Connection != ConnectionState.Idle || closed) return;
+            if (activating || Connection != LinkState.Off || closed) return;
             var input = Get<TextBox>("CodeInput"); var text = input.Text;
             if (text.Length != 9) { SetFeedback("Введите восемь символов кода.", "Error"); input.Focus(); return; }
             activating = true; UpdateControls(); SetFeedback("Проверяем код…", "");

@@ -223,13 +223,13 @@ if(state!=Connection)trafficRates.Reset();
 if(state!=Connection)connectedAt=state==LinkState.On?DateTimeOffset.UtcNow:default(DateTimeOffset?);
 if(state==LinkState.Connecting||state==LinkState.Stopping)CloseServerPicker(false);
 Connection=state;
-if(state==LinkState.Disconnected)nextEntryPing=DateTimeOffset.MinValue;
+if(state==LinkState.Off)nextEntryPing=DateTimeOffset.MinValue;
 linkMessage=note;
 if(state!=LinkState.On)
 {
 Metric("Rx","0 Б/с");Metric("Tx","0 Б/с");
 }
-if(state==LinkState.Disconnected)PaintPing(null);
+if(state==LinkState.Off)PaintPing(null);
 PaintConnection();
 PaintConnectionTime();
 PaintLocation();UpdateControls();

@@ -29,10 +29,7 @@ namespace GarleTo {
 
                 var settings = ClientSettings.Load(directory);
                 if(Array.Exists(args,item=>item=="--preview")) {
-                    var previewStore=new ClientStore(Path.Combine(directory,"preview-state"));
-                    var state=previewStore.Load();
-                    if(state.account==null) { state.account=new Account{userId="R-1024",usedBytes=242988400640L,status="pending"}; state.nodeSelection="de-01"; previewStore.Save(state); }
-                    return application.Run(new Desktop(directory,previewStore,settings,true).Window);
+                    return application.Run(new Desktop(directory,DesktopQa.PreviewStore(directory),settings,true).Window);
                 }
 
                 var disposable = settings.Demo || Array.Exists(args, item => item == "--demo");

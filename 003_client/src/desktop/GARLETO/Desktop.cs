@@ -113,14 +113,7 @@ AutomationProperties.SetLiveSetting(ruleMessage,AutomationLiveSetting.Polite);
 root.Children.Add(ruleMessage);
 applyLocalRules=RuleButton("Применить сейчас",null,false);
 applyLocalRules.Visibility=Visibility.Collapsed;
-applyLocalRules.Click+=async(sender,args)=>{
-applyLocalRules.IsEnabled=false;
-StopEngine();
-ResetMetrics();
-SetStatus("Выключено","Проверяем локальные правила","Muted",false);
-await Task.Delay(350);
-Connect();
-};
+applyLocalRules.Click+=(sender,args)=>ApplyRules();
 root.Children.Add(applyLocalRules);
 var filter=Get<TextBox>("RuleFilter");
 filter.FontWeight=FontWeights.Normal;
