@@ -165,6 +165,7 @@ namespace GarleTo
             Window.StateChanged += delegate { artwork.RefreshMotion(); };
             Get<Border>("DemoBadge").Visibility = demo ? Visibility.Visible : Visibility.Collapsed;
             LoadPalette();
+            MountSubscription();
             if (SystemParameters.ClientAreaAnimation) {
                 Get<Rectangle>("WordmarkDot").BeginAnimation(UIElement.OpacityProperty,
                     new DoubleAnimation(1, .22, TimeSpan.FromMilliseconds(900)) {
@@ -355,6 +356,8 @@ namespace GarleTo
             Get<Grid>("ProfilePage").Visibility = page == DesktopPage.Profile ? Visibility.Visible : Visibility.Collapsed;
             Get<Grid>("AdvancedPage").Visibility = page == DesktopPage.Advanced ? Visibility.Visible : Visibility.Collapsed;
             Get<Grid>("RulesPage").Visibility = page == DesktopPage.Rules ? Visibility.Visible : Visibility.Collapsed;
+            Get<ScrollViewer>("SubscriptionScroll").Visibility = page == DesktopPage.Subscription ? Visibility.Visible : Visibility.Collapsed;
+            Get<ScrollViewer>("ReferralsScroll").Visibility = page == DesktopPage.Referrals ? Visibility.Visible : Visibility.Collapsed;
             DesktopPage tab = page == DesktopPage.Subscription || page == DesktopPage.Referrals
                 ? DesktopPage.Profile
                 : page;

@@ -212,6 +212,8 @@ void PaintAccount()
 {
 Text("UserIdText",account==null?"—":account.DisplayId);Get<Button>("CopyUserId").IsEnabled=account!=null;
 Text("UsageText",account==null?"—":Bytes(account.usedBytes)+(account.limitBytes>0?" / "+Bytes(account.limitBytes):""));
+Text("AccessText",account==null?"—":account.status=="disabled"?"Доступ отключён":!account.CanConnect?"Подписка истекла":account.Expiration.HasValue?"До "+account.Expiration.Value.ToLocalTime().ToString("d MMMM yyyy",System.Globalization.CultureInfo.GetCultureInfo("ru-RU")):"30 дней с первого подключения");
+PaintSubscriptionAccount();
 }
 internal static bool IsAdministrator()
 {
