@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace GarleTo {
@@ -22,10 +21,7 @@ namespace GarleTo {
         }
 
         internal void VerifyArchive(string path) {
-            using (var file = File.OpenRead(path))
-            using (var sha = SHA256.Create())
-                if (!string.Equals(BitConverter.ToString(sha.ComputeHash(file)).Replace("-", ""), sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Контрольная сумма обновления не совпадает.");
+            if (!CoreFiles.Matches(path, sha256)) throw new InvalidDataException("Контрольная сумма обновления не совпадает.");
         }
     }
 }
