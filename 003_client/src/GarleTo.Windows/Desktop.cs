@@ -247,7 +247,7 @@ namespace GarleTo
             metricsTimer.Tick += delegate { RefreshClock(); };
             metricsTimer.Start();
             MountTray();
-            Window.Closed += delegate { Release(); };
+            Window.Closed += delegate { Release(); Application.Current.Shutdown(); };
         }
 
         internal T Get<T>(string name) where T : class {
@@ -269,7 +269,7 @@ namespace GarleTo
         }
 
         private string DefaultFeedback() {
-            return demo ? "Демо-код GARLETO-2026" : "Введите код, который выдал владелец PROXY.";
+            return demo ? "Демо-код GARL-2026" : "Введите код, который выдал владелец PROXY.";
         }
 
         private void LoadPalette() {

@@ -19,6 +19,7 @@ namespace GarleTo {
             if (demo) {
                 connectedLocation = DemoNodes.FirstOrDefault(node => node.id == local.nodeSelection) ?? DemoNodes[0];
                 connectedNode = connectedLocation.id;
+                RecordApplied();
                 SetConnection(LinkState.On, note);
                 PaintPing(DemoEntryPing);
                 return;
@@ -56,10 +57,7 @@ namespace GarleTo {
                         session = started;
                         connectedNode = node;
                         connectedLocation = AvailableNodes().FirstOrDefault(item => item.id == node);
-                        appliedBypasses = local.bypassServices.ToArray();
-                        appliedLocalRules = local.routingRules.ToArray();
-                        appliedSites = new Dictionary<string, bool>(local.sites);
-                        appliedVpnSites = local.vpnSites.ToArray();
+                        RecordApplied();
                         nextProfileRefresh = DateTimeOffset.UtcNow.AddSeconds(35);
                         SetConnection(LinkState.On, null);
                         return;
@@ -74,6 +72,14 @@ namespace GarleTo {
                 cancel.Dispose();
             }
             if (!closed) SetConnection(LinkState.Off, fault);
+        }
+
+        // What the running tunnel was started with; the routing screens compare it with the current choices.
+        void RecordApplied() {
+            appliedBypasses = local.bypassServices.ToArray();
+            appliedLocalRules = local.routingRules.ToArray();
+            appliedSites = new Dictionary<string, bool>(local.sites);
+            appliedVpnSites = local.vpnSites.ToArray();
         }
 
         async void Report(string token, int port, bool reachable, string node) {

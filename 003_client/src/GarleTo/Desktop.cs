@@ -143,7 +143,7 @@ namespace GarleTo
                 if (demo)
                 {
                     await Task.Delay(270, lifetime.Token);
-                    if (text != "GARLETO-2026") throw new UserFault("Попробуйте демо-код GARLETO-2026.");
+                    if (text != "GARL-2026") throw new UserFault("Попробуйте демо-код GARL-2026.");
                     var demoAccount = new Account { userId = "R-10482", status = "pending", usedBytes = 85983232 };
                     SaveAccount(demoAccount); input.Clear();
                 }
