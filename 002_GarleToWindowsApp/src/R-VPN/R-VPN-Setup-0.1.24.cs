@@ -201,7 +201,7 @@ internal static class Setup {
             RemoveShortcut(Environment.SpecialFolder.DesktopDirectory, path);
             RemoveShortcut(Environment.SpecialFolder.Programs, path);
             GarleTo.WindowsShell.SetLaunchAtSignIn(Path.Combine(path, AppFile), false);
-            if (removeProfile) RemoveKnownFiles(ProfileDirectory, new[] { "Client/state.dat", "Preview/state.dat" });
+            if (removeProfile) RemoveKnownFiles(ProfileDirectory, new[] { "Client/state.dat", "Preview/state.dat", "privacy.json" });
             GarleTo.BrandDialog.Notify(null, "R PROXY", "R PROXY удалён.");
             return 0;
         } catch (Exception) {
