@@ -7,7 +7,7 @@ namespace GarleTo
 {
     static class BrandDialog
     {
-        static Brush Color(string value){return new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString(value));}
+        static Brush Paint(string value){return new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));}
         internal static bool Confirm(Window owner,string title,string message,string primary,string secondary)
         {
             StackPanel body;var window=Create(owner,title,message,out body);
@@ -22,7 +22,7 @@ namespace GarleTo
         internal static Window Progress(Window owner,string title,string message)
         {
             StackPanel body;var window=Create(owner,title,message,out body);
-            body.Children.Add(new ProgressBar{Height=6,IsIndeterminate=true,Margin=new Thickness(0,12,0,0),Foreground=Color("#FED215"),
+            body.Children.Add(new ProgressBar{Height=6,IsIndeterminate=true,Margin=new Thickness(0,12,0,0),Foreground=Paint("#FED215"),
                 Background=Surface(owner,"Inset","#191919"),BorderThickness=new Thickness(0)});
             return window;
         }
@@ -53,16 +53,16 @@ namespace GarleTo
         static Brush Surface(Window owner,string key,string fallback)
         {
             var brush=owner==null?null:owner.TryFindResource(key) as Brush;
-            if(brush==null)brush=Color(fallback);
+            if(brush==null)brush=Paint(fallback);
             return brush;
         }
 
         static Button Button(string label,bool primary,Window owner)
         {
             var button=new Button{Content=label,Padding=new Thickness(12,7,12,7),FontWeight=FontWeights.SemiBold,
-                Background=primary?Color("#FED215"):Surface(owner,"Inset","#191919"),
-                Foreground=primary?Color("#211B0F"):Surface(owner,"Text","#F2F1EA"),
-                BorderBrush=primary?Color("#FED215"):Surface(owner,"Line","#41403B"),BorderThickness=new Thickness(1)};
+                Background=primary?Paint("#FED215"):Surface(owner,"Inset","#191919"),
+                Foreground=primary?Paint("#211B0F"):Surface(owner,"Text","#F2F1EA"),
+                BorderBrush=primary?Paint("#FED215"):Surface(owner,"Line","#41403B"),BorderThickness=new Thickness(1)};
             var border=new System.Windows.FrameworkElementFactory(typeof(Border),"Shell");
             border.SetValue(Border.CornerRadiusProperty,new CornerRadius(8));
             foreach(var property in new[]{Border.BackgroundProperty,Border.BorderBrushProperty,Border.BorderThicknessProperty,Border.PaddingProperty})

@@ -32,16 +32,16 @@ namespace GarleTo
 
         private Button ProfileAction(string name, string title, string subtitle, string glyph, Action action)
         {
-            var grid = new DockPanel();
-            grid.Children.Add(AccountIcon(glyph, 16));
+            var row = new DockPanel();
+            row.Children.Add(AccountIcon(glyph, 16));
             var arrow = BillingText("›", 17, "Muted"); arrow.VerticalAlignment = VerticalAlignment.Center;
-            DockPanel.SetDock(arrow, Dock.Right); grid.Children.Add(arrow);
+            DockPanel.SetDock(arrow, Dock.Right); row.Children.Add(arrow);
             var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             stack.Children.Add(BillingText(title, 14, "Text", FontWeights.SemiBold));
             var sub = BillingText(subtitle, 12, "Muted"); sub.Margin = new Thickness(0, 4, 0, 0);
             stack.Children.Add(sub);
-            grid.Children.Add(stack);
-            var button = new Button { Style = (Style)Window.FindResource("AccountAction"), Content = grid };
+            row.Children.Add(stack);
+            var button = new Button { Style = (Style)Window.FindResource("AccountAction"), Content = row };
             Window.RegisterName(name, button); AutomationProperties.SetName(button, title);
             button.Click += delegate { action(); };
             return button;

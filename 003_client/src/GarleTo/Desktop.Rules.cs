@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using Win32Thread = System.Threading.Thread;
 
 namespace GarleTo {
 internal sealed partial class Desktop {

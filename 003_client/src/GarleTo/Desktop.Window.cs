@@ -369,9 +369,9 @@ namespace GarleTo
             // Measure once the nav row is laid out; each tab takes a quarter of it.
             Border selection = Get<Border>("NavSelection");
             Action moveSelection = delegate {
-                double padding = nav.ActualWidth - nav.Padding.Left - nav.Padding.Right
+                double width = nav.ActualWidth - nav.Padding.Left - nav.Padding.Right
                     - nav.BorderThickness.Left - nav.BorderThickness.Right;
-                double cell = padding / 4;
+                double cell = width / 4;
                 if (cell <= 4) {
                     return;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Principal;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace GarleTo {
@@ -9,13 +10,13 @@ namespace GarleTo {
         [STAThread]
         public static int Main(string[] args) {
             var directory = AppDomain.CurrentDomain.BaseDirectory;
-            int admittedProcess;
-            if(args.Length == 2 && args[0] == "--apply-update" && int.TryParse(args[1], out admittedProcess))
-                return WindowsUpdate.Apply(directory,admittedProcess);
+            int parentId;
+            if(args.Length == 2 && args[0] == "--apply-update" && int.TryParse(args[1], out parentId))
+                return WindowsUpdate.Apply(directory,parentId);
             if(args.Length==2 && args[0]=="--clean-update")
-                System.Threading.Tasks.Task.Run(()=>WindowsUpdate.Clean(directory,System.IO.Path.Combine(directory,args[1])));
-            Version admittedVersion=null;
-            if(args.Length==2 && args[0]=="--approved-update" && Desktop.IsAdministrator() && Version.TryParse(args[1],out admittedVersion)) {}
+                Task.Run(()=>WindowsUpdate.Clean(directory,Path.Combine(directory,args[1])));
+            Version approvedVersion=null;
+            if(args.Length==2 && args[0]=="--approved-update" && Desktop.IsAdministrator() && Version.TryParse(args[1],out approvedVersion)) {}
             WindowsShell.SetApplicationIdentity();
             var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             try {
@@ -24,7 +25,7 @@ namespace GarleTo {
                 if(args.Length == 2 && args[0] == "--preview-review") {
                     var output=Path.GetFullPath(args[1]);
                     try { return DesktopQa.RunPreview(application, directory, output); }
-                    catch(Exception error) { Directory.CreateDirectory(output); File.WriteAllText(System.IO.Path.Combine(output,"preview-startup-error.txt"),error.ToString()); return 1; }
+                    catch(Exception error) { Directory.CreateDirectory(output); File.WriteAllText(Path.Combine(output,"preview-startup-error.txt"),error.ToString()); return 1; }
                 }
 
                 var settings = ClientSettings.Load(directory);
@@ -32,15 +33,15 @@ namespace GarleTo {
                     return application.Run(new Desktop(directory,DesktopQa.PreviewStore(directory),settings,true).Window);
                 }
 
-                var disposable = settings.Demo || Array.Exists(args, item => item == "--demo");
-                var storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"R VPN",disposable ? "Preview" : "Client");
+                var demo = settings.Demo || Array.Exists(args, item => item == "--demo");
+                var storage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"R VPN",demo ? "Preview" : "Client");
                 string user;
                 using(var identity = WindowsIdentity.GetCurrent()) user = identity.User.Value;
                 bool startupLaunch=Array.Exists(args,item=>item=="--startup");
                 using(var showRequest=new EventWaitHandle(false,EventResetMode.AutoReset,"Local\\GARLETO.ShowWindow." + user)) {
                 using(var singleInstance = new Mutex(false,"Local\\GARLETO.Desktop." + user)) {
                     bool first;
-                    try { first = singleInstance.WaitOne(Array.Exists(args, item => item == "--connect") || admittedVersion != null ? 10000 : 0); }
+                    try { first = singleInstance.WaitOne(Array.Exists(args, item => item == "--connect") || approvedVersion != null ? 10000 : 0); }
                     catch(AbandonedMutexException) { first = true; }
                     if(!first) {
                         if(!startupLaunch) showRequest.Set();
@@ -48,8 +49,8 @@ namespace GarleTo {
                     }
 
                     try {
-                        var controller = new Desktop(directory, new ClientStore(storage), settings, disposable, admittedVersion);
-                        if(Array.Exists(args, item => item == "--connect") && !disposable)
+                        var controller = new Desktop(directory, new ClientStore(storage), settings, demo, approvedVersion);
+                        if(Array.Exists(args, item => item == "--connect") && !demo)
                             controller.Window.Loaded += async (sender, eventArgs) => await controller.ToggleConnection();
                         var registration=ThreadPool.RegisterWaitForSingleObject(showRequest,(state,timedOut)=>controller.Window.Dispatcher.BeginInvoke(new Action(controller.ShowWindow)),null,-1,false);
                         try {

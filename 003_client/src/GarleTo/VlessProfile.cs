@@ -68,22 +68,22 @@ sealed partial class Desktop
                 parameters[name] = Uri.UnescapeDataString(pair.Substring(separator + 1));
             }
             Func<string, string> get = name => parameters.ContainsKey(name) ? parameters[name] : "";
-            string type = get("type"), name2 = get("sni"), shortId = get("sid"), publicKey = get("pbk"), encryption = get("encryption"), flow = get("flow");
+            string type = get("type"), serverName = get("sni"), shortId = get("sid"), publicKey = get("pbk"), encryption = get("encryption"), flow = get("flow");
             if (encryption == "" || encryption == "none")
             {
                 if (type == "ws" && get("security") == "tls" && flow == "")
                 {
                     string requestPath = get("path");
-                    if (name2 == "") name2 = address.IdnHost;
-                    if (Uri.CheckHostName(name2) != UriHostNameType.Unknown && name2.Length <= 253 &&
+                    if (serverName == "") serverName = address.IdnHost;
+                    if (Uri.CheckHostName(serverName) != UriHostNameType.Unknown && serverName.Length <= 253 &&
                         Regex.IsMatch(requestPath, @"\A/[A-Za-z0-9_./~-]{0,511}\z"))
-                        return new VlessProfile { Host = address.IdnHost, Uuid = uuid.ToString("D"), ServerName = name2, Port = address.Port,
+                        return new VlessProfile { Host = address.IdnHost, Uuid = uuid.ToString("D"), ServerName = serverName, Port = address.Port,
                             WebSocketPath = requestPath, WebSocketHost = get("host") == "" ? null : get("host") };
                 }
                 else if (type == "tcp" || type == "raw" || type == "")
-                    if (get("security") == "reality" && flow == "xtls-rprx-vision" && Uri.CheckHostName(name2) == UriHostNameType.Dns &&
-                        name2.Length <= 253 && Regex.IsMatch(publicKey, @"^[A-Za-z0-9_-]{43}$") && Regex.IsMatch(shortId, @"^(?:[A-Fa-f0-9]{2}){0,8}$"))
-                        return new VlessProfile { Host = address.IdnHost, Uuid = uuid.ToString("D"), ServerName = name2,
+                    if (get("security") == "reality" && flow == "xtls-rprx-vision" && Uri.CheckHostName(serverName) == UriHostNameType.Dns &&
+                        serverName.Length <= 253 && Regex.IsMatch(publicKey, @"^[A-Za-z0-9_-]{43}$") && Regex.IsMatch(shortId, @"^(?:[A-Fa-f0-9]{2}){0,8}$"))
+                        return new VlessProfile { Host = address.IdnHost, Uuid = uuid.ToString("D"), ServerName = serverName,
                             PublicKey = publicKey, ShortId = shortId, Port = address.Port };
             }
             throw new UserFault("Нужен профиль VLESS WebSocket с TLS или VLESS TCP с REALITY.");
