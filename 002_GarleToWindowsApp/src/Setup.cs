@@ -17,15 +17,15 @@ using System.Xml;
 internal static class Setup {
     internal const string AppFile = "R VPN.exe";
     internal const string UninstallFile = "R VPN Uninstall.exe";
-    private const string Marker = ".garleto-install";
+    internal const string Marker = ".garleto-install";
     private const string MarkerValue = "R VPN installed application v1";
     private static readonly string[] PackageFiles = new[] {
-        "R VPN.exe", "R VPN.exe.config", "README.md", "GARLETO.Settings.json",
+        AppFile, "R VPN.exe.config", "README.md", "GARLETO.Settings.json",
         "core/GARLETO.EngineHost.exe", "core/sing-box.exe", "core/sing-box-LICENSE.txt", "core/wintun.dll", "core/wintun-LICENSE.txt",
         "fonts/Comfortaa-Regular.ttf", "fonts/Comfortaa-SemiBold.ttf", "fonts/Comfortaa-Bold.ttf", "fonts/Comfortaa-OFL.txt",
         "fonts/BebasNeue-Regular.ttf", "fonts/BebasNeue-OFL.txt"
     };
-    private static readonly string[] AllFiles = PackageFiles.Concat(new[] { "R VPN Uninstall.exe", Marker }).ToArray();
+    private static readonly string[] AllFiles = PackageFiles.Concat(new[] { UninstallFile, Marker }).ToArray();
     private static readonly string ProfileDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "R VPN");
     internal static readonly string DefaultDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "GARLETO");
     [STAThread]

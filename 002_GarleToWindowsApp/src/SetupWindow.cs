@@ -157,7 +157,7 @@ internal sealed class SetupWindow : Window {
         using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Папка установки R PROXY", ShowNewFolderButton = true, SelectedPath = Directory.Exists(pathBox.Text) ? pathBox.Text : "" })
           if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
             pathBox.Text = dialog.SelectedPath;
-            if (Directory.EnumerateFileSystemEntries(pathBox.Text).Any() && !File.Exists(Path.Combine(pathBox.Text, ".garleto-install"))) pathBox.Text = Path.Combine(pathBox.Text, "R VPN");
+            if (Directory.EnumerateFileSystemEntries(pathBox.Text).Any() && !File.Exists(Path.Combine(pathBox.Text, Setup.Marker))) pathBox.Text = Path.Combine(pathBox.Text, "R VPN");
           }
       };
       DockPanel.SetDock(browse, Dock.Right);

@@ -47,7 +47,7 @@ namespace GarleTo {
                 nodes = nodes.Where(node => node != null && Regex.IsMatch(node.id ?? "", "^[a-z0-9-]{2,24}$") && !string.IsNullOrWhiteSpace(node.country) && !string.IsNullOrWhiteSpace(node.city)).GroupBy(node => node.id).Select(group => group.First()).ToArray();
             }
             directDomains = (directDomains ?? new string[0]).Where(domain => domain != null && domain.Length <= 253 && Regex.IsMatch(domain, "\\A(?:ru|su|xn--p1ai|(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\\.)+(?:[a-z]{2,63}|xn--[a-z0-9-]{2,59}))\\z")).Distinct(StringComparer.Ordinal).OrderBy(domain => domain, StringComparer.Ordinal).Take(100).ToArray();
-            managedRules = (managedRules ?? new RoutingRule[0]).Where(rule => rule != null && (rule.type == "DOMAIN" || rule.type == "DOMAIN-SUFFIX") && (rule.action == "DIRECT" || rule.action == "R VPN")).Select(rule => RoutingRule.Parse(rule.type, rule.value, rule.action)).Where(rule => rule != null).Take(100).ToArray();
+            managedRules = (managedRules ?? new RoutingRule[0]).Where(rule => rule != null && (rule.type == "DOMAIN" || rule.type == "DOMAIN-SUFFIX") && (rule.action == "DIRECT" || rule.action == "R VPN")).Select(rule => RoutingRule.Parse(rule.type, rule.value, rule.action)).Where(rule => rule != null).Take(RoutingRule.Limit).ToArray();
             return this;
         }
     }

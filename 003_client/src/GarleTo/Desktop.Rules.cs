@@ -73,7 +73,7 @@ int at=0;
 foreach(var rule in imported){
 if(rule==null)continue;
 if(!rules.Any(existing=>existing.Line==rule.Line)){
-if(rules.Count>=100)continue;
+if(rules.Count>=RoutingRule.Limit)continue;
 rules.Insert(at++,rule);
 }
 if(rule.action=="DIRECT")local.sites.Remove(rule.value);else local.vpnSites=local.vpnSites.Where(domain=>domain!=rule.value).ToArray();
@@ -160,7 +160,7 @@ if(rule==null){ShowRuleMessage("Проверьте содержимое. При�
 if(local.routingRules.Any(item=>!ReferenceEquals(item,editingRule)&&string.Equals(item.Line,rule.Line,StringComparison.OrdinalIgnoreCase))){ShowRuleMessage("Такое правило уже есть.");return;}
 var rules=local.routingRules.ToList();bool existing=editingRule!=null;
 if(existing)rules[rules.IndexOf(editingRule)]=rule;
-else{if(rules.Count>=100){ShowRuleMessage("В списке может быть до 100 правил.");return;}rules.Insert(first?0:rules.Count,rule);}
+else{if(rules.Count>=RoutingRule.Limit){ShowRuleMessage("В списке может быть до 100 правил.");return;}rules.Insert(first?0:rules.Count,rule);}
 if(!CommitRules(rules.ToArray(),existing?"Правило обновлено.":"Правило добавлено."))return;
 EditRule(null);if(!existing){var scroll=Get<ScrollViewer>("RuleScroll");if(first)scroll.ScrollToTop();else scroll.ScrollToBottom();}
 }
@@ -184,11 +184,11 @@ if(!selected)card.SetResourceReference(Border.BorderBrushProperty,"Line");
 var line=new DockPanel();
 var buttons=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center};
 DockPanel.SetDock(buttons,Dock.Right);
-buttons.Children.Add(RuleIcon("Редактировать "+rule.value,"M12 20h9 M16.376 3.622a1 1 0 0 1 3.002 3.002L7.368 18.635a2 2 0 0 1-.855.506l-2.872.838a.5 .5 0 0 1-.62-.62l.838-2.872a2 2 0 0 1 .506-.854z M15 5l3 3",()=>{ShowRuleMessage("");EditRule(rule);ruleValue.Focus();},selected,true));
+buttons.Children.Add(RuleIcon("Редактировать "+rule.value,LucideIcons.Edit,()=>{ShowRuleMessage("");EditRule(rule);ruleValue.Focus();},selected,true));
 int position=i;
-buttons.Children.Add(RuleIcon("Выше: "+rule.value,"M5 12l7-7 7 7 M12 19V5",()=>MoveRule(position,-1),selected,i>0));
-buttons.Children.Add(RuleIcon("Ниже: "+rule.value,"M12 5v14 M19 12l-7 7-7-7",()=>MoveRule(position,1),selected,i+1<local.routingRules.Length));
-buttons.Children.Add(RuleIcon("Удалить "+rule.value,"M3 6h18 M19 6v14c0 1-1 2-2 2H7c-1 0-2-1-2-2V6 M8 6V4c0-1 1-2 2-2h4c1 0 2 1 2 2v2 M10 11v6 M14 11v6",()=>{if(!CommitRules(local.routingRules.Where(item=>!ReferenceEquals(item,rule)).ToArray(),"Правило удалено."))return;if(ReferenceEquals(editingRule,rule))EditRule(null);else RenderRules();},selected,true));
+buttons.Children.Add(RuleIcon("Выше: "+rule.value,LucideIcons.Up,()=>MoveRule(position,-1),selected,i>0));
+buttons.Children.Add(RuleIcon("Ниже: "+rule.value,LucideIcons.Down,()=>MoveRule(position,1),selected,i+1<local.routingRules.Length));
+buttons.Children.Add(RuleIcon("Удалить "+rule.value,LucideIcons.Trash,()=>{if(!CommitRules(local.routingRules.Where(item=>!ReferenceEquals(item,rule)).ToArray(),"Правило удалено."))return;if(ReferenceEquals(editingRule,rule))EditRule(null);else RenderRules();},selected,true));
 line.Children.Add(buttons);
 var text=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,0,8,0)};
 var target=PickerText(rule.value.Length==0?"Все соединения":rule.value,selected?"Ink":"Text",13,true);target.TextTrimming=TextTrimming.CharacterEllipsis;text.Children.Add(target);

@@ -53,7 +53,7 @@ sealed partial class Desktop
         if (country == null)
         {
             flag.Background = Art.Brush("#302C24");
-            flag.Children.Add(LucideIcons.Create("M19.07 4.93A10 10 0 0 0 6.99 3.34 M4 6h.01 M2.29 9.62A10 10 0 1 0 21.31 8.35 M16.24 7.76A6 6 0 1 0 8.23 16.67 M12 18h.01 M17.99 11.66A6 6 0 0 1 15.77 16.67 M14 12A2 2 0 1 0 10 12A2 2 0 1 0 14 12 M13.41 10.59l5.66-5.66", 17, Art.Brush("#F2D687")));
+            flag.Children.Add(LucideIcons.Create(LucideIcons.Radar, 17, Art.Brush("#F2D687")));
         }
         else if (country == "Германия")
         {

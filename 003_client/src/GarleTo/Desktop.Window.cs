@@ -106,7 +106,7 @@ namespace GarleTo
                 .Where(delegate (RoutingRule rule) { return rule != null; })
                 .Select(delegate (RoutingRule rule) { return RoutingRule.Parse(rule.type, rule.value, rule.action); })
                 .Where(delegate (RoutingRule rule) { return rule != null; })
-                .Take(100)
+                .Take(RoutingRule.Limit)
                 .ToArray();
             local.sites = (local.sites ?? new Dictionary<string, bool>())
                 .Where(delegate (KeyValuePair<string, bool> site) { return !site.Value && SiteDomain(site.Key) == site.Key; })
