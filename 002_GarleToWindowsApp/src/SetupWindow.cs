@@ -48,7 +48,7 @@ internal sealed class SetupWindow : Window {
     DockPanel.SetDock(closeButton, Dock.Right);
     title.Children.Add(closeButton);
     title.Children.Add(new TextBlock { Text = "Windows", Foreground = Muted, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 5, 0) });
-    DockPanel.SetDock(title.Children[1] as UIElement, Dock.Right);
+    DockPanel.SetDock(title.Children[1], Dock.Right);
     var titleLeft = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
     Geometry logo = Setup.ReadLogo();
     Icon = new DrawingImage(new GeometryDrawing(Gold, null, logo));
@@ -183,7 +183,6 @@ internal sealed class SetupWindow : Window {
     AddAction("Готово", true, delegate { if (launch.IsChecked == true) Setup.StartApp(folder); Close(); });
   }
   private async Task Install() {
-    System.Action<int> percent = null;
     var progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 8, Foreground = Gold, Background = Paint("#141414"), Margin = new Thickness(0, 6, 0, 0) };
     var detail = new TextBlock { Text = "0% · Подготавливаем файлы", Foreground = Muted, Margin = new Thickness(0, 8, 0, 0) };
     busy = true;
@@ -192,10 +191,7 @@ internal sealed class SetupWindow : Window {
     panel.Children.Add(detail);
     try {
       if (string.IsNullOrWhiteSpace(folder)) throw new IOException("Укажите папку установки.");
-      if (percent == null) {
-        percent = delegate(int value) { progress.Value = value; detail.Text = value + "% · Подготавливаем файлы"; };
-      }
-      var indicator = new System.Progress<int>(percent);
+      var indicator = new Progress<int>(delegate(int value) { progress.Value = value; detail.Text = value + "% · Подготавливаем файлы"; });
       await Task.Run(delegate { Setup.Install(folder, desktop, startMenu, indicator); });
       string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "R VPN");
       Directory.CreateDirectory(settings);

@@ -105,7 +105,7 @@ namespace GarleTo
             {
                 if (updater == null) { updateFeedback.Text = "Демо · версия клиента актуальна."; return; }
                 checkUpdate.IsEnabled = false;
-                try { await updater.Check(new Action<string>(ShowMessage)); }
+                try { await updater.Check(ShowMessage); }
                 finally { checkUpdate.IsEnabled = true; }
             }
 

@@ -120,9 +120,9 @@ namespace GarleTo
             if ((active != null) && entries.ContainsKey(connected)) entries[connected] = active.EntryAddress;
             foreach (KeyValuePair<string, IPAddress> node in entries)
                 if ((node.Value != null) && node.Value.Equals(sharedEntry)) sharedNodes.Add(node.Key);
-            Dictionary<IPAddress, Task<long?>> probes = entries.Values.Where(delegate (IPAddress address) { return (address != null) && !address.Equals(sharedEntry); } ).Distinct().ToDictionary(delegate (IPAddress address) { return address; }, delegate (IPAddress address) { return EngineSession.MeasureEntryPing(address, cancel); });
+            Dictionary<IPAddress, Task<long?>> probes = entries.Values.Where(address => address != null && !address.Equals(sharedEntry)).Distinct().ToDictionary(address => address, address => EngineSession.MeasureEntryPing(address, cancel));
             await Task.WhenAll(probes.Values);
-            return entries.Where(delegate (KeyValuePair<string, IPAddress> node) { return (node.Value != null) && !sharedNodes.Contains(node.Key); } ).ToDictionary(delegate (KeyValuePair<string, IPAddress> node) { return node.Key; }, delegate (KeyValuePair<string, IPAddress> node) { return probes[node.Value].Result; } );
+            return entries.Where(node => node.Value != null && !sharedNodes.Contains(node.Key)).ToDictionary(node => node.Key, node => probes[node.Value].Result);
         }
 
         private async void OpenPicker(object sender, RoutedEventArgs e)
@@ -145,7 +145,7 @@ namespace GarleTo
             if (demo)
             {
                 Text("ServerPickerFeedback", "");
-                Dictionary<string, long?> pings = DemoNodes.ToDictionary<ServerNode, string, long?>(delegate (ServerNode node) { return node.id; }, delegate (ServerNode node) { return node.id == "fi-01" ? 96 : DemoEntryPing; } );
+                Dictionary<string, long?> pings = DemoNodes.ToDictionary<ServerNode, string, long?>(node => node.id, node => node.id == "fi-01" ? 96 : DemoEntryPing);
                 PaintServerCards(DemoNodes, null, pings);
                 FocusServerCard();
                 return;

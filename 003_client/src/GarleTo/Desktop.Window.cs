@@ -101,20 +101,19 @@ namespace GarleTo
                 this.local.nodeSelection = "auto";
             }
             local.bypassServices = RouteService.RestoreBypasses(local.bypassServices, local.knownRouteServices);
-            local.knownRouteServices = RouteService.All.Select(delegate (RouteService service) { return service.Id; }).ToArray();
+            local.knownRouteServices = RouteService.All.Select(service => service.Id).ToArray();
             local.routingRules = (local.routingRules ?? RoutingRule.Defaults())
-                .Where(delegate (RoutingRule rule) { return rule != null; })
-                .Select(delegate (RoutingRule rule) { return RoutingRule.Parse(rule.type, rule.value, rule.action); })
-                .Where(delegate (RoutingRule rule) { return rule != null; })
+                .Where(rule => rule != null)
+                .Select(rule => RoutingRule.Parse(rule.type, rule.value, rule.action))
+                .Where(rule => rule != null)
                 .Take(RoutingRule.Limit)
                 .ToArray();
             local.sites = (local.sites ?? new Dictionary<string, bool>())
-                .Where(delegate (KeyValuePair<string, bool> site) { return !site.Value && SiteDomain(site.Key) == site.Key; })
+                .Where(site => !site.Value && SiteDomain(site.Key) == site.Key)
                 .Take(50)
-                .ToDictionary(delegate (KeyValuePair<string, bool> site) { return site.Key; },
-                              delegate (KeyValuePair<string, bool> site) { return site.Value; });
+                .ToDictionary(site => site.Key, site => site.Value);
             local.vpnSites = (local.vpnSites ?? new string[0])
-                .Where(delegate (string domain) { return domain != null && SiteDomain(domain) == domain; })
+                .Where(domain => domain != null && SiteDomain(domain) == domain)
                 .Distinct(StringComparer.Ordinal)
                 .Take(50)
                 .ToArray();
@@ -146,7 +145,7 @@ namespace GarleTo
                 : new WindowsUpdate(Window,
                                     settings.Service,
                                     directory,
-                                    delegate () { ExitApplication(); },
+                                    ExitApplication,
                                     approvedUpdate,
                                     settings.automaticUpdateChecks);
             Button checkUpdate = Get<Button>("CheckUpdate");
@@ -156,8 +155,8 @@ namespace GarleTo
             Window.FontFamily = new FontFamily(fontBase, "./fonts/#Manrope");
             Window.Resources["BodyFont"] = Window.FontFamily;
             Window.Resources["WordmarkFont"] = new FontFamily(fontBase, "./fonts/#Manrope");
-            Geometry logo = GarleTo.Art.Logo();
-            Window.Icon = GarleTo.Art.WindowIcon();
+            Geometry logo = Art.Logo();
+            Window.Icon = Art.WindowIcon();
             Get<Path>("HeaderLogo").Data = logo;
             Get<Path>("ButtonLogo").Data = logo;
             artwork = new DialArtwork();

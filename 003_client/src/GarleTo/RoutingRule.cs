@@ -50,7 +50,7 @@ namespace GarleTo {
                 ParseLine("DOMAIN-SUFFIX,xn--p1ai,DIRECT"),
                 ParseLine("GEOSITE,category-ru,DIRECT"),
                 ParseLine("GEOIP,RU,DIRECT")
-            }.Select(line => line).ToArray();
+            };
         }
 
         internal static RoutingRule ParseLine(string line) {
@@ -69,9 +69,7 @@ namespace GarleTo {
                 case "DOMAIN":
                 case "DOMAIN-SUFFIX":
                     try {
-                        var idna=new System.Globalization.IdnMapping();
-                        var trimmed=value.TrimStart('.');
-                        value=idna.GetAscii(trimmed.TrimEnd('.')).ToLowerInvariant();
+                        value=new IdnMapping().GetAscii(value.Trim('.')).ToLowerInvariant();
                     } catch(ArgumentException) { return null; }
                     if(Uri.CheckHostName(value) != UriHostNameType.Dns || value.Length > 253
                         || !Regex.IsMatch(value, @"\A[a-z0-9-]+(?:\.[a-z0-9-]+)*\z")
