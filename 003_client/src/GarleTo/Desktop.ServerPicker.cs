@@ -40,7 +40,7 @@ namespace GarleTo
             {
                 if (session == null)
                 {
-                    if (!demo && (Connection == LinkState.Off) && (DateTimeOffset.UtcNow >= nextEntryPing))
+                    if (!demo && Connection == LinkState.Off && DateTimeOffset.UtcNow >= nextEntryPing)
                     {
                         IPAddress entry;
                         if (IPAddress.TryParse(settings.Service.Host, out entry))
@@ -57,7 +57,7 @@ namespace GarleTo
                     await Disconnect("Соединение завершилось. Можно подключиться заново.");
                     return;
                 }
-                if ((account != null) && !account.CanConnect)
+                if (account != null && !account.CanConnect)
                 {
                     await Disconnect("Доступ закончился. Введите новый код.");
                     return;
@@ -72,13 +72,13 @@ namespace GarleTo
                         Metric("Rx", TrafficRateSampler.Format(rate == null ? 0 : rate[0]));
                         Metric("Tx", TrafficRateSampler.Format(rate == null ? 0 : rate[1]));
                     }
-                    if (ReferenceEquals(this.session, session) && (DateTimeOffset.UtcNow >= nextEntryPing))
+                    if (ReferenceEquals(this.session, session) && DateTimeOffset.UtcNow >= nextEntryPing)
                     {
                         nextEntryPing = DateTimeOffset.UtcNow.AddSeconds(10);
                         long? measured = await EngineSession.MeasureEntryPing(session.EntryAddress, lifetime.Token);
                         if (ReferenceEquals(this.session, session)) PaintPing(measured);
                     }
-                    if ((ReferenceEquals(this.session, session)) && (account != null) && (nextProfileRefresh <= DateTimeOffset.UtcNow))
+                    if (ReferenceEquals(this.session, session) && account != null && nextProfileRefresh <= DateTimeOffset.UtcNow)
                     {
                         nextProfileRefresh = DateTimeOffset.UtcNow.AddSeconds(35);
                         Account fresh = await activation.Refresh(account.accessToken, lifetime.Token);
@@ -101,7 +101,7 @@ namespace GarleTo
                 catch (InvalidOperationException) { }
             }
             finally { sampling = false; }
-            if ((liveFault != null) && ReferenceEquals(this.session, session) && (Connection == LinkState.On))
+            if (liveFault != null && ReferenceEquals(this.session, session) && Connection == LinkState.On)
             {
                 SaveAccount(null);
                 await Disconnect(liveFault);
@@ -117,9 +117,9 @@ namespace GarleTo
             else IPAddress.TryParse(settings.Service.Host, out sharedEntry);
             Dictionary<string, IPAddress> entries = await ServerSelection.ResolveEntries(nodes, cancel);
             cancel.ThrowIfCancellationRequested();
-            if ((active != null) && entries.ContainsKey(connected)) entries[connected] = active.EntryAddress;
+            if (active != null && entries.ContainsKey(connected)) entries[connected] = active.EntryAddress;
             foreach (KeyValuePair<string, IPAddress> node in entries)
-                if ((node.Value != null) && node.Value.Equals(sharedEntry)) sharedNodes.Add(node.Key);
+                if (node.Value != null && node.Value.Equals(sharedEntry)) sharedNodes.Add(node.Key);
             Dictionary<IPAddress, Task<long?>> probes = entries.Values.Where(address => address != null && !address.Equals(sharedEntry)).Distinct().ToDictionary(address => address, address => EngineSession.MeasureEntryPing(address, cancel));
             await Task.WhenAll(probes.Values);
             return entries.Where(node => node.Value != null && !sharedNodes.Contains(node.Key)).ToDictionary(node => node.Key, node => probes[node.Value].Result);
@@ -132,7 +132,7 @@ namespace GarleTo
 
         private async Task OpenServerPicker()
         {
-            if (closed || (!demo && (account == null))) return;
+            if (closed || (!demo && account == null)) return;
             UI.Border host = Get<UI.Border>("ServerPicker");
             host.Visibility = Visibility.Visible;
             if (SystemParameters.ClientAreaAnimation)
