@@ -17,8 +17,8 @@ using System.Xml;
 internal static class Setup {
     internal const string AppFile = "R VPN.exe";
     internal const string UninstallFile = "R VPN Uninstall.exe";
-    internal const string Marker = ".garleto-install";
-    private const string MarkerValue = "R VPN installed application v1";
+    internal const string Marker = GarleTo.WindowsShell.Marker;
+    private const string MarkerValue = GarleTo.WindowsShell.MarkerValue;
     private static readonly string[] PackageFiles = new[] {
         AppFile, "R VPN.exe.config", "README.md", "GARLETO.Settings.json",
         "core/GARLETO.EngineHost.exe", "core/sing-box.exe", "core/sing-box-LICENSE.txt", "core/wintun.dll", "core/wintun-LICENSE.txt",
